@@ -19,10 +19,7 @@ using HAServerService.OperationComposite;
 using HAUtility.DataDefinition;
 using HAUtility.Configuration;
 using HAUtility.Network;
-using HAUtility.Log;
-using HAUtility.Parser;
 using HAUtility.Encryption;
-using HAUtility.SMEventMessage;
 using HAUtility.HAFileInterface;
 using HAUtility;
 using HAUtility.LangLib;
@@ -852,6 +849,11 @@ namespace HAServerService.Controller
                 m_HACtrlHandler = new HAServerControlHandler(this.OnReceiveRedisMessage, new ErrorCallback(OnErrorStatus));
             }
 
+            if (this.recoveryRedisMessageHandler == null)
+            {
+                recoveryRedisMessageHandler = new RecoveryRedisMessageHandler(this.configuration.ServerAddress, this.configuration.ServerPort, this);
+            }
+
             return true;
         }
 
@@ -865,6 +867,12 @@ namespace HAServerService.Controller
                 m_HACtrlHandler.Dispose();
                 m_HACtrlHandler.Stop();
                 m_HACtrlHandler = null;
+            }
+
+            if (this.recoveryRedisMessageHandler != null)
+            {
+                recoveryRedisMessageHandler.Dispose();
+                recoveryRedisMessageHandler = null;
             }
             
             log.Debug("[ServerServiceController] Stop :  messageHandler Stopped");
@@ -2004,7 +2012,7 @@ namespace HAServerService.Controller
                 // Failover Call.
                 if (!redundancyCtrlFailed)
                 {
-                    if (client.ClientMode == HAClientMode.ACTIVE)
+                    if (client.ClientMode == HAClientMode.ACTIVE_MODE)
                     {
                         log.Debug(string.Format ("[ServerServiceController] ClientFailure : {0} FailoverRequest", haclientKey));
 

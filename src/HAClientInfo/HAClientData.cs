@@ -798,20 +798,20 @@ namespace HAServerService.HAClientInfo
             {
                 lock (lockStatus)
                 {
-                    // Leaving STATE_WAITING discards any pending target, so a direct State
+                    // Leaving WAITING discards any pending target, so a direct State
                     // assignment cancels a request made through SetWaitingState.
-                    if (this._State == HAClientState.STATE_WAITING)
-                        this._WaitingState = HAClientState.STATE_UNKNOWN;
+                    if (this._State == HAClientState.WAITING)
+                        this._WaitingState = HAClientState.NONE;
 
-                    // OldState only ever records a settled state. WAITING and UNKNOWN never
+                    // OldState only ever records a settled state. WAITING and NONE never
                     // overwrite it, so after WAITING -> ACTIVE the previous settled state is still
                     // available.
-                    if (this._State != HAClientState.STATE_WAITING && this._State != HAClientState.STATE_UNKNOWN )
+                    if (this._State != HAClientState.WAITING && this._State != HAClientState.NONE )
                         this._OldState = this._State;
 
                     // Error info survives only while the state stays at or moves to
-                    // STATE_ABNORMALITY. Any other state clears it.
-                    if (value != HAClientState.STATE_ABNORMALITY)
+                    // DISABLE. Any other state clears it.
+                    if (value != HAClientState.DISABLE)
                         this._ErrInfo = null;
                     this._State = value;
                 }
@@ -823,12 +823,12 @@ namespace HAServerService.HAClientInfo
         {
             lock (lockStatus)
             {
-                // UNKNOWN and WAITING are not valid targets and are silently ignored. That leaves
+                // NONE and WAITING are not valid targets and are silently ignored. That leaves
                 // State, OldState and WaitingState untouched.
                 switch (waitingState)
                 {
-                    case HAClientState.STATE_UNKNOWN:
-                    case HAClientState.STATE_WAITING:
+                    case HAClientState.NONE:
+                    case HAClientState.WAITING:
                         break;
 
                     default:
@@ -837,10 +837,10 @@ namespace HAServerService.HAClientInfo
 
                             // OldState is captured before State is forced to WAITING, so it holds
                             // the last settled state rather than WAITING.
-                            if (this._State != HAClientState.STATE_WAITING && this._State != HAClientState.STATE_UNKNOWN)
+                            if (this._State != HAClientState.WAITING && this._State != HAClientState.NONE)
                                 this._OldState = this._State;
 
-                            this._State = HAClientState.STATE_WAITING;
+                            this._State = HAClientState.WAITING;
                             break;
                         }
                 }
@@ -871,22 +871,22 @@ namespace HAServerService.HAClientInfo
             }
         }
 
-        // 클라이언트의 상태가 STATE_WAITING 인 경우 정해진 상태로 변경처리
+        // 클라이언트의 상태가 WAITING 인 경우 정해진 상태로 변경처리
         public   void UpdateState()
         {
             lock (lockStatus)
             {
                 // Promotion happens only when a real target was recorded. A WAITING client with an
-                // UNKNOWN target stays WAITING. Promotion does not update OldState.
-                if (this._State == HAClientState.STATE_WAITING && this._WaitingState != HAClientState.STATE_UNKNOWN)
+                // NONE target stays WAITING. Promotion does not update OldState.
+                if (this._State == HAClientState.WAITING && this._WaitingState != HAClientState.NONE)
                 {
                     this._State = this._WaitingState;
-                    this._WaitingState = HAClientState.STATE_UNKNOWN;
+                    this._WaitingState = HAClientState.NONE;
                 }
             }
         }
         
-        // 클라이언트의 상태가 STATE_ABNORMALITY 인 경우 관련 에러 메시지
+        // 클라이언트의 상태가 DISABLE 인 경우 관련 에러 메시지
         public   ErrorInfo ErrInfo
         {
             get
@@ -910,7 +910,7 @@ namespace HAServerService.HAClientInfo
         private HAClientState _State { get; set; }				///< REDIS_MESSAGE_STATUS 와 마찬가지로 클라이언트는 자신의 상태를 알고 있게 됨
         private HAClientState _WaitingState { get; set; }
         private HAClientState _OldState { get; set; }
-        private ErrorInfo _ErrInfo { get; set; }				///< Client 상태가 REDIS_MESSAGE_STATUS_ABNORMAL 인 경우 설정됨.
+        private ErrorInfo _ErrInfo { get; set; }				///< Client 상태가 DISABLE 인 경우 설정됨.
 
         /// <summary>
         /// This also replaces lockStatus. Calling it on a live client while another thread holds
@@ -918,9 +918,9 @@ namespace HAServerService.HAClientInfo
         /// </summary>
         public   void InitStatus()
         {
-            this._State = HAClientState.STATE_ABNORMALITY;
-            this._OldState = HAClientState.STATE_UNKNOWN;
-            this._WaitingState = HAClientState.STATE_UNKNOWN;
+            this._State = HAClientState.DISABLE;
+            this._OldState = HAClientState.NONE;
+            this._WaitingState = HAClientState.NONE;
 
             this.lockStatus = new object();
         }
@@ -954,12 +954,12 @@ namespace HAServerService.HAClientInfo
             this.FailureDetectionTime = 30000;
             this.ReplacementInfo = new ReplacementInformation();
 
-            if (state == HAClientState.STATE_WAITING)
+            if (state == HAClientState.WAITING)
             {
                 // With state WAITING and no usable target, the constructor returns early.
                 // ApprovalWaitingEnd then keeps its default false, and the client stays WAITING
                 // until a target is set.
-                if (waitState == HAClientState.STATE_UNKNOWN || waitState == HAClientState.STATE_WAITING)
+                if (waitState == HAClientState.NONE || waitState == HAClientState.WAITING)
                     return;
 
                 SetWaitingState(waitState);
@@ -981,25 +981,25 @@ namespace HAServerService.HAClientInfo
 
                 // A real waitState overrides the state just assigned: the client is put into
                 // WAITING with that target and must again get approval to end waiting.
-                if (waitState != HAClientState.STATE_WAITING && waitState != HAClientState.STATE_UNKNOWN)
+                if (waitState != HAClientState.WAITING && waitState != HAClientState.NONE)
                 {
                     SetWaitingState(waitState);
                     this.ApprovalWaitingEnd = false;
                 }
 
-                // Active-mode clients record a failure only on ACTIVE -> ABNORMALITY and a
-                // recovery on ABNORMALITY -> ACTIVE. Standby-mode clients use ACTIVATING/ACTIVATED
+                // Active-mode clients record a failure only on ACTIVE -> DISABLE and a
+                // recovery on DISABLE -> ACTIVE. Standby-mode clients use STANDBY/FAKEACTIVE
                 // instead.
                 if (this.ClientMode == HAClientMode.ACTIVE_MODE)
                 {
-                    if (this.State == HAClientState.STATE_ABNORMALITY && this.OldState == HAClientState.STATE_ACTIVE)
+                    if (this.State == HAClientState.DISABLE && this.OldState == HAClientState.ACTIVE)
                     {
                         this.ReplacementInfo.FailureTime = System.DateTime.Now;
                         // RecoveryTime is reset to MinValue on each new failure, so a recovery
                         // time later than FailureTime means the latest failure has been recovered.
                         this.ReplacementInfo.RecoveryTime = System.DateTime.MinValue;
                     }
-                    if (this.State == HAClientState.STATE_ACTIVE && this.OldState == HAClientState.STATE_ABNORMALITY)
+                    if (this.State == HAClientState.ACTIVE && this.OldState == HAClientState.DISABLE)
                     {
                         // 대체실행된 클라이언트가 Active 모드로 재설정됨
                         this.ReplacementInfo.RecoveryTime = System.DateTime.Now;
@@ -1007,15 +1007,15 @@ namespace HAServerService.HAClientInfo
                 }
                 else
                 {
-                    if (this.State == HAClientState.STATE_ABNORMALITY)
+                    if (this.State == HAClientState.DISABLE)
                     {
-                        if (this.OldState == HAClientState.STATE_ACTIVATING || this.OldState == HAClientState.STATE_ACTIVATED)
+                        if (this.OldState == HAClientState.STANDBY || this.OldState == HAClientState.FAKEACTIVE)
                         {
                             this.ReplacementInfo.FailureTime = System.DateTime.Now;
                             this.ReplacementInfo.RecoveryTime = System.DateTime.MinValue;
                         }
                     }
-                    if (this.State == HAClientState.STATE_ACTIVATING && this.OldState == HAClientState.STATE_ABNORMALITY)
+                    if (this.State == HAClientState.STANDBY && this.OldState == HAClientState.DISABLE)
                     {
                         // 대체실행된 클라이언트가 Active 모드로 재설정됨
                         this.ReplacementInfo.RecoveryTime = System.DateTime.Now;

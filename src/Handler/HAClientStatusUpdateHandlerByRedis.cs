@@ -10,8 +10,6 @@ using HAUtility.Network;
 using HAUtility;
 using HAUtility.DataDefinition;
 using ServiceStack.Redis;
-using ServiceStack.Common;
-using ServiceStack.Service;
 using HAUtility.Encryption;
 using System.Net.NetworkInformation;
 using System.Management;
@@ -85,7 +83,7 @@ namespace HAServerService.Handler
                 radisDBClient.SetEntryInHash(haclient.ControlAddress, "RECOVERY_STATE", "");
             }
 
-            if (haclient.ClientMode == HAClientMode.HAMODE_STANDBY)
+            if (haclient.ClientMode == HAClientMode.STANDBY_MODE)
             {
                 KeyValue.STATE = RadisDBKey.STAG_STANDBY;
                 KeyValue.MODE  = RadisDBKey.STAG_STANDBY;

@@ -463,7 +463,7 @@ namespace HAServerService.OperationComposite
             if(haclient!=null) 
             {
                 // Any mode other than ACTIVE is treated as standby.
-                if (haclient.ClientMode == HAClientMode.ACTIVE)
+                if (haclient.ClientMode == HAClientMode.ACTIVE_MODE)
                 {
                     ProcessOperation(new OperationInfo(OPERATION.SEND_ERROR_MESSAGE, haclient, null, requestMessage));
                 }
@@ -487,7 +487,7 @@ namespace HAServerService.OperationComposite
         {
             // Unlike Disable and SendErrorMessage, this has no null check, so a null client throws
             // NullReferenceException.
-            if (haclient.ClientMode == HAClientMode.ACTIVE)
+            if (haclient.ClientMode == HAClientMode.ACTIVE_MODE)
             {
                 ProcessOperation(new OperationInfo(OPERATION.ENABLE, haclient, null, requestMessage));
             }
@@ -507,7 +507,7 @@ namespace HAServerService.OperationComposite
         {
             if (haclient != null)
             {
-                if (haclient.ClientMode == HAClientMode.ACTIVE)
+                if (haclient.ClientMode == HAClientMode.ACTIVE_MODE)
                 {
                     ProcessOperation(new OperationInfo(OPERATION.DISABLE, haclient, null, requestMessage, failure));
                 }

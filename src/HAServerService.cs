@@ -1,0 +1,32 @@
+using System.Runtime.CompilerServices;
+using System.ServiceProcess;
+using HAServerService.Controller;
+
+[assembly: log4net.Config.XmlConfigurator(Watch = false)]
+[assembly: InternalsVisibleTo("HAServerService.Tests")]
+
+namespace HAServerService
+{
+    /// <summary>
+    /// The Windows service; under Mono, mono-service hosts it.
+    /// </summary>
+    public class HAServerService : ServiceBase
+    {
+        private ServerServiceController controller;
+
+        public HAServerService()
+        {
+            ServiceName = "HAServerService";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            controller = new ServerServiceController();
+        }
+
+        protected override void OnStop()
+        {
+            controller.StoptHAServerService(true);
+        }
+    }
+}
