@@ -93,8 +93,18 @@ namespace HAServerService.Handler
         /// </summary>
         void redisProcess_Exited(object sender, EventArgs e)
         {            
-            log.Error(string.Format("[RedisProcessHandler] redisProcess_Exited : Unexpectly Terminated, ExitCode : {0}", redisProcess.ExitCode));
-            OnErrorStatus(new ErrorInfo(ERROR_CODE.HA_REDIS_DISCONNECTED, ErrorMessageType.ERR_UNEXPECTED_REDIS_EXIT, redisProcess.ExitCode.ToString()));
+            // The event runs on another thread: StopRedisServer may have closed the process (or
+            // nulled the field) already, and then no exit code is left to read.
+            string exitCode = "-";
+            try
+            {
+                exitCode = ((Process)sender).ExitCode.ToString();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            log.Error(string.Format("[RedisProcessHandler] redisProcess_Exited : Unexpectly Terminated, ExitCode : {0}", exitCode));
+            OnErrorStatus(new ErrorInfo(ERROR_CODE.HA_REDIS_DISCONNECTED, ErrorMessageType.ERR_UNEXPECTED_REDIS_EXIT, exitCode));
         }
 
         public void StopRedisServer()

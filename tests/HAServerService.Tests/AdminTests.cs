@@ -31,6 +31,15 @@ namespace HAServerService.Tests
                 agent.EnableActive("10.1.0.1", "255.255.255.0");
                 Assert.Null(agent.WaitFor(REDIS_MESSAGE_TYPE.ACTIVE_CLIENT_ENABLE_REQUEST, false, 2000));
 
+                // An enable reads the configuration again and refuses an invalid one.
+                ServerConfigurations config = host.ReadConfig();
+                config.SMAddress = "no address";
+                host.WriteConfig(config);
+                ui.Send("REQUEST_HASERVER_ENABLE");
+                Assert.True(UiGot(ui, "NOTIFY_HASERVER_STATUS DISABLE CONFIG_VALIDATION_FAILURE"));
+
+                config.SMAddress = "127.0.0.1";
+                host.WriteConfig(config);
                 ui.Send("REQUEST_HASERVER_ENABLE");
                 Assert.True(UiGot(ui, "NOTIFY_HASERVER_STATUS ENABLE"));
                 agent.EnableActive("10.1.0.1", "255.255.255.0");
