@@ -1,9 +1,7 @@
-using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using HAServerService.Controller;
 
 [assembly: log4net.Config.XmlConfigurator(Watch = false)]
-[assembly: InternalsVisibleTo("HAServerService.Tests")]
 
 namespace HAServerService
 {

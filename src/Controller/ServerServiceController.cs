@@ -305,7 +305,7 @@ namespace HAServerService.Controller
 
                     // HAServer Enable Request.
                     // internal OnHAServerEnableRequest function.
-                    this.EnableState();
+                    this.StartHAServerService();
                     if (serverStatus.State == HAServerState.ENABLE)
                     {
                         log.Debug("[ServerServiceController] OnReceiveFileRequest : Request Enable - Success");

@@ -45,6 +45,13 @@ namespace HAServerService.Tests
                 agent.EnableActive("10.1.0.1", "255.255.255.0");
                 Assert.Equal(RESPONSE_TYPE.SUCCESS, agent.WaitFor(REDIS_MESSAGE_TYPE.ACTIVE_CLIENT_ENABLE_REQUEST, false, 5000).MessageResponse.ResponseType);
                 Assert.Equal("Active", host.Hash("10.0.0.1", "STATE"));
+
+                // A file ENABLE after a pipe DISABLE starts Redis and the control channel again.
+                ui.Send("REQUEST_HASERVER_DISABLE");
+                Assert.True(ServiceHost.WaitFor(() => !ServiceHost.RedisServerRunning, 5000));
+                Assert.Equal("SUCCESS", host.Request("ENABLE", config));
+                agent.EnableActive("10.1.0.1", "255.255.255.0");
+                Assert.Equal(RESPONSE_TYPE.SUCCESS, agent.WaitFor(REDIS_MESSAGE_TYPE.ACTIVE_CLIENT_ENABLE_REQUEST, false, 5000).MessageResponse.ResponseType);
             }
         }
 
