@@ -576,7 +576,10 @@ namespace HAServerService.Controller
                         ns.Write(sendBytes_ok, 0, sendBytes_ok.Length);
 
                         // 패스워드 확인 후 Redis Server Alive 체크 타이머를 다시 구동한다.
-                        this.StartRedisServerAliveCheckTimer();
+                        lock (this.lockLoginServer)
+                        {
+                            this.StartRedisServerAliveCheckTimer();
+                        }
                     }
                     catch (Exception e)
                     {
@@ -1784,6 +1787,11 @@ namespace HAServerService.Controller
         {
             lock (lockHAClientsStatus)
             {
+                if (this.clientData == null)
+                {
+                    return;
+                }
+
                 // For Failover
                 FailoverRequestData failoverRequestData = this.clientData.GetFailoverRequest();
                 if (failoverRequestData != null)
@@ -2244,7 +2252,7 @@ namespace HAServerService.Controller
 
         private bool IsExpired(long entryTime, long timeout_ms)
         {
-            long now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+            long now = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
 
             // interval exceeds timeout
             if (now - entryTime > timeout_ms)

@@ -20,6 +20,7 @@ namespace HAServerService.HAClientInfo
         // 동일한 프로세스에서 중복된 Client-ID 는 불허
         // stand-alone 배포 방식인 경우에 중복된 Client-ID 사용 가능
         private static HAClientData _HAClientData { get; set; }
+        private static readonly object lockInstance = new object();
 
         // 활성 클라이언트
         private Dictionary<string, HAClient> ActiveClients { get; set; } 
@@ -564,15 +565,18 @@ namespace HAServerService.HAClientInfo
         }
 
         /// <summary>
-        /// Lazy singleton shared by the whole process. The null check and creation are not locked,
-        /// so concurrent first calls can create separate instances.
+        /// Lazy singleton shared by the whole process. The null check and creation are locked, so
+        /// concurrent first calls get the same instance.
         /// </summary>
         public static HAClientData GetInstance()
         {
-            if (_HAClientData == null)
-                _HAClientData = new HAClientData();
+            lock (lockInstance)
+            {
+                if (_HAClientData == null)
+                    _HAClientData = new HAClientData();
 
-            return _HAClientData;
+                return _HAClientData;
+            }
         }
 
         public  void Dispose()
@@ -947,9 +951,9 @@ namespace HAServerService.HAClientInfo
             else
                 this.ClientMode = HAClientMode.STANDBY_MODE;
             this.State = state;
-            // 10,000 ticks of 100 ns make 1 ms, so Timestamp is local time in milliseconds, which
+            // 10,000 ticks of 100 ns make 1 ms, so Timestamp is UTC time in milliseconds, which
             // matches the ms unit of FailureDetectionTime.
-            this.Timestamp = (DateTime.Now.Ticks / 10000);
+            this.Timestamp = (DateTime.UtcNow.Ticks / 10000);
             // 30000 ms = 30 seconds.
             this.FailureDetectionTime = 30000;
             this.ReplacementInfo = new ReplacementInformation();
@@ -1029,7 +1033,7 @@ namespace HAServerService.HAClientInfo
             lock (this._lockData)
             {
                 // Same millisecond scale as the constructor: ticks / 10000.
-                this.Timestamp = (System.DateTime.Now.Ticks / 10000);
+                this.Timestamp = (System.DateTime.UtcNow.Ticks / 10000);
             }
         }
     }

@@ -251,7 +251,7 @@ namespace HAServerService.Handler
                 // REPLACE on the failed node points at the standby now serving for it.
                 // FailoverFailed, FailbackSuccess and FailbackFailed clear REPLACE on the
                 // standby's own hash, not on this one.
-                radisDBClient.SetEntryInHash(activeClient.ControlAddress, RadisDBKey.RADIS_DB_HASH_KEY_REPLACE, standbyClient.ControlAddress);
+                radisDBClient.SetEntryInHash(activeClient.ControlAddress, RadisDBKey.RADIS_DB_HASH_KEY_REPLACE, standbyClient != null ? standbyClient.ControlAddress : "");
 
                 radisDBClient.SetEntryInHash(activeClient.ControlAddress, RadisDBKey.RADIS_DB_HASH_KEY_ISHA_ENABLE, RadisDBKey.OPT_FALSE);
             }
@@ -352,12 +352,13 @@ namespace HAServerService.Handler
         }
 
         /// <summary>
-        /// No resources are released here. The store client is not disposed, only the flag is set.
+        /// The store client is disposed, which closes its connection.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (!this.Disposed)
             {
+                radisDBClient.Dispose();
                 this.Disposed = true;
             }
         }

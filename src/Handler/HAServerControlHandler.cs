@@ -91,13 +91,17 @@ namespace HAServerService.Handler
                     log.Debug(string.Format("[m_HACtrlHanlder] Start : Create Object RedisPublisher - {0}, redisPort - {1}", redisAddress, redisPort));
 
                     if (StartServer(redisPort) == false)
+                    {
+                        UpdateFinalStatus(ModuleStatus.STOPPED);
                         return false;
+                    }
 
                     UpdateFinalStatus(ModuleStatus.REDIS_CONNECTED);
                 }
                 catch (Exception ex)
                 {
                     log.Error(string.Format("[m_HACtrlHanlder] Start : Exception : {0}", ex));
+                    UpdateFinalStatus(ModuleStatus.STOPPED);
                     return false;
                 }
 
@@ -252,7 +256,7 @@ namespace HAServerService.Handler
                 if (standbyClient != null)
                 {
                     REDIS_MESSAGE send_redis_message = new REDIS_MESSAGE(standbyClient.ControlAddress, 
-                        activeClient.ServiceAddress, activeClient.ServiceSubnet, REDIS_MESSAGE_TYPE.FAILOVER_HA_REQ, redisAddress, standbyClient.ControlAddress, standbyClient.clientNetworkCardMAC, strSSMGuid);
+                        activeClient != null ? activeClient.ServiceAddress : null, activeClient != null ? activeClient.ServiceSubnet : null, REDIS_MESSAGE_TYPE.FAILOVER_HA_REQ, redisAddress, standbyClient.ControlAddress, standbyClient.clientNetworkCardMAC, strSSMGuid);
 
                     BinaryFormatter serializer = new BinaryFormatter();
                     MemoryStream ms = new MemoryStream();

@@ -31,6 +31,10 @@ namespace HAServerService.Handler
             // makes the start a no-op. In that case no Exited handler is attached, and
             // StopRedisServer's first block finds redisProcess null.
             Process[] _redisProcesses = Process.GetProcessesByName("redis-server");
+            foreach (Process _redisProcess in _redisProcesses)
+            {
+                _redisProcess.Dispose();
+            }
 
             if (_redisProcesses.GetLength(0) != 0)
             {
@@ -64,6 +68,8 @@ namespace HAServerService.Handler
             {  
                 if(redisProcess.Start())
                 {                    
+                    redisProcess.BeginOutputReadLine();
+                    redisProcess.BeginErrorReadLine();
                     // The fixed 2-second wait gives the server time to accept connections before
                     // callers connect. A failure within that window surfaces only through the
                     // Exited event.
@@ -82,14 +88,15 @@ namespace HAServerService.Handler
                 log.Error(string.Format("[RedisProcessHandler] StartRedisServer() : redis starting Exception - {0}", ex.Message));
                 // On a start exception, StopRedisServer also kills any other redis-server process
                 // found.
+                redisProcess.Dispose();
+                redisProcess = null;
                 StopRedisServer();              
             }     
         }
 
         /// <summary>
-        /// This also fires when the process exits during StopRedisServer before the handler is
-        /// removed, for example after Kill. The error callback therefore runs on intended stops
-        /// too.
+        /// StopRedisServer removes this handler before it stops the process, so only an exit it
+        /// did not ask for is reported.
         /// </summary>
         void redisProcess_Exited(object sender, EventArgs e)
         {            
@@ -113,6 +120,9 @@ namespace HAServerService.Handler
             {
                 if (redisProcess != null)
                 {                    
+                    log.Debug("[RedisProcessHandler] StopRedisServer : Remove ExitEvent Handler");
+                    redisProcess.Exited -= new EventHandler(redisProcess_Exited);
+
                     log.Debug("[RedisProcessHandler] StopRedisServer : Redis-Process Wait for Exit..");
                     // The process gets 1 second to exit on its own before it is killed.
                     if (!redisProcess.WaitForExit(1000))
@@ -125,9 +135,6 @@ namespace HAServerService.Handler
                     log.Debug("[RedisProcessHandler] StopRedisServer : Redis-Process Exited");
                     if (redisProcess != null)
                     {
-                        log.Debug("[RedisProcessHandler] StopRedisServer : Remove ExitEvent Handler");
-                        redisProcess.Exited -= new EventHandler(redisProcess_Exited);
-
                         log.Debug("[RedisProcessHandler] StopRedisServer : Close Process");
                         redisProcess.Close();
 
