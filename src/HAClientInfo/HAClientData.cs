@@ -951,9 +951,9 @@ namespace HAServerService.HAClientInfo
             else
                 this.ClientMode = HAClientMode.STANDBY_MODE;
             this.State = state;
-            // 10,000 ticks of 100 ns make 1 ms, so Timestamp is UTC time in milliseconds, which
-            // matches the ms unit of FailureDetectionTime.
-            this.Timestamp = (DateTime.UtcNow.Ticks / 10000);
+            // Timestamp is UTC time in milliseconds, which matches the ms unit of
+            // FailureDetectionTime.
+            this.Timestamp = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
             // 30000 ms = 30 seconds.
             this.FailureDetectionTime = 30000;
             this.ReplacementInfo = new ReplacementInformation();
@@ -1032,8 +1032,8 @@ namespace HAServerService.HAClientInfo
         {
             lock (this._lockData)
             {
-                // Same millisecond scale as the constructor: ticks / 10000.
-                this.Timestamp = (System.DateTime.UtcNow.Ticks / 10000);
+                // Same millisecond scale as the constructor.
+                this.Timestamp = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
             }
         }
     }
