@@ -104,7 +104,7 @@ namespace HAServerService.Handler
                     KeyValue.TARGETIP2 = NetworkConfigurator.GetParsingArray(haclient.ServiceAddress)[1];
             }
 
-            KeyValue.ISHA_ENABLE = "true";
+            KeyValue.ISHA_ENABLE = RadisDBKey.OPT_TRUE;
 
             ///2.네트워카드..
             KeyValue.MACADDRESS = haclient.clientNetworkCardMAC == null ? "" : haclient.clientNetworkCardMAC;
@@ -152,16 +152,16 @@ namespace HAServerService.Handler
                
                 Dictionary<string, string> clientInfo = radisDBClient.GetAllEntriesFromHash(key);
 
-                string matchMacAddressClientNotExistsClientID = "";
+                string storedMacAddress = "";
 
                 if (clientInfo.Count > 0)
                 {
-                    clientInfo.TryGetValue(RadisDBKey.RADIS_DB_HASH_KEY_MACADDRESS, out matchMacAddressClientNotExistsClientID);
+                    clientInfo.TryGetValue(RadisDBKey.RADIS_DB_HASH_KEY_MACADDRESS, out storedMacAddress);
                 
                 }
 
                 // The caller's own key is never removed, even when its MAC matches.
-                if (!string.IsNullOrEmpty(matchMacAddressClientNotExistsClientID) && matchMacAddressClientNotExistsClientID == clientNetworkCardMAC && key != controlAddress)
+                if (!string.IsNullOrEmpty(storedMacAddress) && storedMacAddress == clientNetworkCardMAC && key != controlAddress)
                 {
                     radisDBClient.Remove(key);
                     log.Debug(string.Format("[HAClientStatusUpdateHandler] removeMatchMacAddressClient : execute remove clientNetworkCardMAC::{0}//id::{1}", clientNetworkCardMAC, key));
@@ -229,10 +229,7 @@ namespace HAServerService.Handler
 
             if (activeClient != null && !string.IsNullOrEmpty(activeClient.ControlAddress))
             {
-                // STATE is written as the literal "Disable" rather than RadisDBKey.STAG_DISABLE,
-                // as Disable and FailoverRequest use. Readers comparing against that constant may
-                // see a different value.
-                radisDBClient.SetEntryInHash(activeClient.ControlAddress, RadisDBKey.RADIS_DB_HASH_KEY_STATE,  "Disable");
+                radisDBClient.SetEntryInHash(activeClient.ControlAddress, RadisDBKey.RADIS_DB_HASH_KEY_STATE, RadisDBKey.STAG_DISABLE);
                 radisDBClient.SetEntryInHash(activeClient.ControlAddress, "RECOVERY_TIME", "");
                 radisDBClient.SetEntryInHash(activeClient.ControlAddress, "FAILURE_TIME", DateTime.UtcNow.ToString("yyyyMMddHHmmss000"));
 
