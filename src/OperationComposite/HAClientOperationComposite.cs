@@ -418,7 +418,7 @@ namespace HAServerService.OperationComposite
             }
         }
 
-        #region IClientOperations Members
+        #region IHAOperations Members
 
         /// <summary>
         /// Adds the specified component.
