@@ -107,6 +107,7 @@ namespace HAServerService.Controller
         private object lockLoginServer = new Object();
         private object lockHACtrl = new object();
         private object lockRedisMQ = new object();
+        private object lockRedisCheckTimer = new object();
 
         private static bool loginServerStart = false;
         private static int connections = 0;
@@ -576,10 +577,7 @@ namespace HAServerService.Controller
                         ns.Write(sendBytes_ok, 0, sendBytes_ok.Length);
 
                         // 패스워드 확인 후 Redis Server Alive 체크 타이머를 다시 구동한다.
-                        lock (this.lockLoginServer)
-                        {
-                            this.StartRedisServerAliveCheckTimer();
-                        }
+                        this.StartRedisServerAliveCheckTimer();
                     }
                     catch (Exception e)
                     {
@@ -807,21 +805,27 @@ namespace HAServerService.Controller
 
         private void StartRedisServerAliveCheckTimer()
         {
-            this.StopRedisServerAliveCheckTimer();
-            this.RedisCheckTimer = new Timer(this.RedisServerAliveCheckTimerFunc);
-            // 10초 단위로 레디스 서버가 살아있는지 체크 한다.
-            this.RedisCheckTimer.Change(0, 10000);
-            log.Debug(string.Format("[ServerServiceController] RedisCheckTimer Start, timerPeriod - {0}", 5000));
+            lock (this.lockRedisCheckTimer)
+            {
+                this.StopRedisServerAliveCheckTimer();
+                this.RedisCheckTimer = new Timer(this.RedisServerAliveCheckTimerFunc);
+                // 10초 단위로 레디스 서버가 살아있는지 체크 한다.
+                this.RedisCheckTimer.Change(0, 10000);
+                log.Debug(string.Format("[ServerServiceController] RedisCheckTimer Start, timerPeriod - {0}", 5000));
+            }
         }
         private void StopRedisServerAliveCheckTimer()
         {
-            if (this.RedisCheckTimer != null)
+            lock (this.lockRedisCheckTimer)
             {
-                this.RedisCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                this.RedisCheckTimer.Dispose();
-                this.RedisCheckTimer = null;
+                if (this.RedisCheckTimer != null)
+                {
+                    this.RedisCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    this.RedisCheckTimer.Dispose();
+                    this.RedisCheckTimer = null;
 
-                log.Debug("[ServerServiceController] Stop : RedisCheckTimer Stop");
+                    log.Debug("[ServerServiceController] Stop : RedisCheckTimer Stop");
+                }
             }
         }
 

@@ -246,9 +246,13 @@ namespace HAServerService.Handler
             log.Debug("[m_HACtrlHanlder] FailoverRequest");
 
             string strSSMGuid = null;
+            string serviceAddress = null;
+            string serviceSubnet = null;
             if (activeClient != null)
             {
                 strSSMGuid = activeClient.SSMGuid;
+                serviceAddress = activeClient.ServiceAddress;
+                serviceSubnet = activeClient.ServiceSubnet;
             }
 
             try
@@ -256,7 +260,7 @@ namespace HAServerService.Handler
                 if (standbyClient != null)
                 {
                     REDIS_MESSAGE send_redis_message = new REDIS_MESSAGE(standbyClient.ControlAddress, 
-                        activeClient != null ? activeClient.ServiceAddress : null, activeClient != null ? activeClient.ServiceSubnet : null, REDIS_MESSAGE_TYPE.FAILOVER_HA_REQ, redisAddress, standbyClient.ControlAddress, standbyClient.clientNetworkCardMAC, strSSMGuid);
+                        serviceAddress, serviceSubnet, REDIS_MESSAGE_TYPE.FAILOVER_HA_REQ, redisAddress, standbyClient.ControlAddress, standbyClient.clientNetworkCardMAC, strSSMGuid);
 
                     BinaryFormatter serializer = new BinaryFormatter();
                     MemoryStream ms = new MemoryStream();
